@@ -764,7 +764,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
             }
 
             // Create a window.
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = string.Empty });
 
 			// Register raw input devices.
 			var rids = new[]

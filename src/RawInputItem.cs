@@ -19,7 +19,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
 
         public int Id { get; }
         public IntPtr DeviceHeader { get; internal set; }
-        public CardProcessor.ReaderDevice ReaderDevice { get; internal set; }
+        public Brarovo.Framework.Common.CardProcessor.ReaderDevice ReaderDevice { get; internal set; }
 
         public bool Blocked { get; internal set; }  
         internal bool IsInAdvisoryBuffer;

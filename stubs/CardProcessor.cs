@@ -1,6 +1,7 @@
 // Stand-in for the maker's framework library Brarovo.Framework.Common.CardProcessor (not served by any
 // registry): the reader device descriptions and the track data that the keyboard service reads and writes.
 using System;
+using System.Xml.Serialization;
 
 namespace Brarovo.Framework.Common.CardProcessor
 {
@@ -39,12 +40,12 @@ namespace Brarovo.Framework.Common.CardProcessor
         public Guid Id { get; set; }
         public string Name { get; set; }
         public ReaderDeviceType Type { get; set; }
+        public string DeviceId { get; set; }
     }
 
     public class KeyboardReaderDevice : ReaderDevice
     {
         public bool IsAutoSettings { get; set; }
-        public string DeviceId { get; set; }
         public string DeviceName { get; set; }
         public string Prefix { get; set; } = string.Empty;
         public string Suffix { get; set; } = string.Empty;
@@ -53,6 +54,9 @@ namespace Brarovo.Framework.Common.CardProcessor
         public uint IntercharacterTimeout { get; set; }
         public ReaderDeviceSetupMethod SetupMethod { get; set; }
         public ReaderDeviceCaseConversion CaseConversion { get; set; }
+        /// <summary>Prefix and suffix masked for a log.</summary>
+        [XmlIgnore] public string MaskedPrefix => CardUtils.MaskCardTrack(Prefix ?? string.Empty);
+        [XmlIgnore] public string MaskedSuffix => CardUtils.MaskCardTrack(Suffix ?? string.Empty);
     }
 
     public class WaiterLockDevice : ReaderDevice

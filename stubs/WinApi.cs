@@ -452,6 +452,12 @@ namespace Brarovo.Framework.Windows
 
         public static int ToUnicode(uint virtualKey, uint scanCode, byte[] keyState, StringBuilder result, int bufferSize, uint flags)
         {
+            return ToUnicodeEx(virtualKey, scanCode, keyState, result, bufferSize, flags, IntPtr.Zero);
+        }
+
+        /// <summary>The US layout is the only one here, so every layout handle translates with it.</summary>
+        public static int ToUnicodeEx(uint virtualKey, uint scanCode, byte[] keyState, StringBuilder result, int bufferSize, uint flags, IntPtr layout)
+        {
             var c = Translate(virtualKey, keyState);
             if (c == '\0')
                 return 0;
