@@ -270,12 +270,15 @@ namespace Brarovo.Framework.Windows
             }
         }
 
+        // A device sends its next key only once the window has read the record of this one, so that its records
+        // arrive in the order typed (Mono's queue can hand posted messages on late while the first ones are compiled).
         private static void Press(IntPtr device, Tuple<VirtualKeyCode, ushort, char, char> key, bool isKeyDown, uint extraInfo)
         {
-            SendKey(device, key.Item1, key.Item2, isKeyDown, false, extraInfo);
+            var record = SendKey(device, key.Item1, key.Item2, isKeyDown, false, extraInfo);
+            SpinWait.SpinUntil(() => { lock (Gate) return !Records.ContainsKey(record); }, 1000);
         }
 
-        private static void SendKey(IntPtr device, VirtualKeyCode vk, ushort scanCode, bool isKeyDown, bool isExtended, uint extraInfo)
+        private static IntPtr SendKey(IntPtr device, VirtualKeyCode vk, ushort scanCode, bool isKeyDown, bool isExtended, uint extraInfo)
         {
             var record = new NativeRawInput { Header = { Type = RawInputDeviceType.KEYBOARD, Device = device } };
             record.Data.Keyboard.MakeCode = scanCode;
@@ -291,9 +294,11 @@ namespace Brarovo.Framework.Windows
                 KeyState[(int)vk] = (byte)((KeyState[(int)vk] & 0x01) | (isKeyDown ? 0x80 : 0));
             }
 
-            Post(keyboardTarget, WM_INPUT, IntPtr.Zero, AddRecord(record));
+            var handle = AddRecord(record);
+            Post(keyboardTarget, WM_INPUT, IntPtr.Zero, handle);
             var lParam = 1L | ((long)(scanCode & 0xff) << 16) | (isExtended ? 1L << 24 : 0) | (isKeyDown ? 0 : 0xC0000000L);
             Post(GetFocus(), isKeyDown ? WM_KEYDOWN : WM_KEYUP, new IntPtr((int)vk), new IntPtr(lParam));
+            return handle;
         }
 
         private static IntPtr AddRecord(NativeRawInput record)
