@@ -130,7 +130,7 @@ internal static class Program
                 TrackFilterMatcher.ValidateRegex(reader.Regex = args[3]);
             else
             {
-                reader.Prefix = args[3];
+                reader.Prefix = args.Length > 3 ? args[3] : string.Empty;
                 reader.Suffix = args.Length > 4 ? args[4] : string.Empty;
             }
         }

@@ -60,8 +60,8 @@ namespace Brarovo.Input.Processors.Services.Keyboard
             {
                 throw new ArgumentNullException(nameof(readerDevice));
             }
-            // Only Mask and Regex carry a pattern; Simple mode validates an empty string, which it
-            // never reads.
+            // Only Mask and Regex carry a pattern; Simple mode, and Code (readers set up by the driver
+            // with a prefix and suffix), validate an empty string, which they never read.
             var trackFilter = Validate(readerDevice.SetupMethod,
                 readerDevice.SetupMethod == ReaderDeviceSetupMethod.Mask
                     ? readerDevice.Mask
@@ -105,7 +105,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
             {
                 throw new InvalidOperationException($"{nameof(device)}");
             }
-            if (device.SetupMethod == ReaderDeviceSetupMethod.Simple)
+            if (device.SetupMethod == ReaderDeviceSetupMethod.Simple || device.SetupMethod == ReaderDeviceSetupMethod.Code)
             {
                 // The length check ensures that the prefix and suffix do not overlap. Example:
                 // prefix ";" and suffix "?" on ";1234?" give "1234" with a score of 2.
@@ -148,6 +148,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
             switch (setupMethod)
             {
                 case ReaderDeviceSetupMethod.Simple:
+                case ReaderDeviceSetupMethod.Code:
                     break;
 
                 case ReaderDeviceSetupMethod.Mask:
