@@ -118,7 +118,7 @@ internal static class Program
         var device = KeyboardInputService.Instance.EnumerateHardwareKeyboardDevices().First(item => item.DeviceDescription == args[0]);
         var reader = new KeyboardReaderDevice
         {
-            Id = Guid.NewGuid(), Name = args[0], DeviceName = args[0], DeviceId = device.HardwareId,
+            Id = Guid.NewGuid(), Name = args[0], DeviceName = args[0], DeviceId = device.HardwareId, IntercharacterTimeout = 200,
             Type = (ReaderDeviceType)Enum.Parse(typeof(ReaderDeviceType), args[1]),
             SetupMethod = (ReaderDeviceSetupMethod)Enum.Parse(typeof(ReaderDeviceSetupMethod), args[2], true)
         };

@@ -327,6 +327,21 @@ namespace Brarovo.Framework.Windows
             XplatUiPostMessage.Invoke(null, new object[] { hwnd, message, wParam, lParam });
         }
 
+        // Windows' TranslateMessage makes WM_CHAR under the thread's keyboard state, which the key messages keep;
+        // Mono's uses its own X11 key state table, so the filter keeps that table in step with the posted key messages.
+        private sealed class KeyStateFilter : IMessageFilter
+        {
+            public bool PreFilterMessage(ref Message m)
+            {
+                if (m.Msg != WM_KEYDOWN && m.Msg != WM_KEYUP)
+                    return false;
+                var keyboard = XplatUi.Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("Keyboard", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                var table = (byte[])keyboard.GetType().GetField("key_state_table", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(keyboard);
+                table[m.WParam.ToInt32() & 0xff] = (byte)(m.Msg == WM_KEYDOWN ? 0x80 : 0);
+                return false;
+            }
+        }
+
         #endregion
 
         #region user32
@@ -338,6 +353,8 @@ namespace Brarovo.Framework.Windows
 
         public static bool RegisterRawInputDevices(RawInputDevice[] devices, uint numDevices, uint size)
         {
+            if (keyboardTarget == IntPtr.Zero)
+                Application.AddMessageFilter(new KeyStateFilter());
             foreach (var device in devices.Take((int)numDevices))
             {
                 if (device.Usage == HidUsage.GenericDesktopKeyboard)
