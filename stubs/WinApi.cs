@@ -218,8 +218,8 @@ namespace Brarovo.Framework.Windows
         }
 
         /// <summary>
-        /// The device types the text under a US layout, each key as a down/up pair, keyIntervalMs apart:
-        /// a few ms for a reader, a hundred and more for a person. "{NAME}" presses and releases the key of that
+        /// The device types the text under a US layout, each key as a down/up pair, each key event keyIntervalMs after
+        /// the last: a few ms for a reader, a hundred and more for a person. "{NAME}" presses and releases the key of that
         /// VirtualKeyCode name alone.
         /// </summary>
         public static Task TypeText(string name, string text, int keyIntervalMs)
@@ -230,14 +230,20 @@ namespace Brarovo.Framework.Windows
 
             return Task.Run(() =>
             {
+                void Key(Tuple<VirtualKeyCode, ushort, char, char> key, bool isKeyDown)
+                {
+                    Press(handle, key, isKeyDown, 0);
+                    Thread.Sleep(keyIntervalMs);
+                }
+
                 for (var i = 0; i < text.Length; i++)
                 {
                     var close = text[i] == '{' ? text.IndexOf('}', i) : -1;
                     if (close > i)
                     {
                         var key = Layout.First(k => k.Item1 == (VirtualKeyCode)Enum.Parse(typeof(VirtualKeyCode), text.Substring(i + 1, close - i - 1)));
-                        Press(handle, key, true, 0);
-                        Press(handle, key, false, 0);
+                        Key(key, true);
+                        Key(key, false);
                         i = close;
                     }
                     else
@@ -247,14 +253,12 @@ namespace Brarovo.Framework.Windows
                         var shifted = key == null;
                         key = key ?? Layout.First(k => k.Item4 == text[i]);
                         if (shifted)
-                            Press(handle, shift, true, 0);
-                        Press(handle, key, true, 0);
-                        Press(handle, key, false, 0);
+                            Key(shift, true);
+                        Key(key, true);
+                        Key(key, false);
                         if (shifted)
-                            Press(handle, shift, false, 0);
+                            Key(shift, false);
                     }
-
-                    Thread.Sleep(keyIntervalMs);
                 }
             });
         }
