@@ -60,10 +60,10 @@ namespace Brarovo.Input.Processors.Services.Keyboard
             UpdateModifierKey(input, WinApi.VirtualKeyCode.MENU, KeyModifiers.LeftMenu, KeyModifiers.RightMenu);
             UpdateModifierKey(input, WinApi.VirtualKeyCode.SHIFT, KeyModifiers.LeftShift, KeyModifiers.RightShift);
             UpdateModifierKey(input, WinApi.VirtualKeyCode.CONTROL, KeyModifiers.LeftControl, KeyModifiers.RightControl);
-            // The Windows keys have separate virtual codes for each side, so each call passes None
-            // as the unused side; clearing None leaves Modifiers unchanged.
-            UpdateModifierKey(input, WinApi.VirtualKeyCode.LWIN, KeyModifiers.LeftWin, KeyModifiers.None);
-            UpdateModifierKey(input, WinApi.VirtualKeyCode.RWIN, KeyModifiers.RightWin, KeyModifiers.None);
+            // The Windows keys have separate virtual codes for each side and both carry E0, so
+            // each call passes its own side for both.
+            UpdateModifierKey(input, WinApi.VirtualKeyCode.LWIN, KeyModifiers.LeftWin, KeyModifiers.LeftWin);
+            UpdateModifierKey(input, WinApi.VirtualKeyCode.RWIN, KeyModifiers.RightWin, KeyModifiers.RightWin);
         }
 
         public void ResetShiftModifier()

@@ -176,10 +176,15 @@ public class JobTests
         Assert.True(SpinWait.SpinUntil(() => Found().Count == 1, 3000));
         Swipe("unknown5b", "4006381333931");
         Assert.True(SpinWait.SpinUntil(() => Found().Count == 2, 3000));
+        Plug("unknown5c", "0505", "0003");
+        Swipe("unknown5c", ";5555555555=2512?");
+        Assert.True(SpinWait.SpinUntil(() => Found().Count == 3, 3000));
 
         var found = Found();
         Assert.StartsWith("ReaderDeviceFound USB card reader", found[0]);
         Assert.StartsWith("ReaderDeviceFound USB barcode scanner", found[1]);
+        Assert.StartsWith("ReaderDeviceFound USB card reader ", found[2]); // the next free number
+        Assert.NotEqual(found[0], found[2]);
         Assert.Contains(Events, e => e.StartsWith("CardRollSucceeded 4006381333931 USB barcode scanner"));
         var saved = ReaderDevicesConfig.Load(config.FileName).KeyboardDevices.Select(reader => "ReaderDeviceFound " + reader.Name + " " + reader.Type);
         Assert.Subset(new HashSet<string>(saved), new HashSet<string>(found));
@@ -266,8 +271,10 @@ public class JobTests
         var newPath = path.Replace("7&2a3b", "8&77ff");
         WinApi.PlugDevice("msr10", newPath);
 
-        Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(config.FileName).Contains(newPath.Replace("&", "&amp;")), 3000));
-        Assert.Equal(newPath, reader.DeviceId);
+        Assert.True(SpinWait.SpinUntil(() => reader.DeviceId == newPath, 3000));
+        var saved = string.Empty;
+        On(() => saved = File.ReadAllText(config.FileName)); // the service saves on the UI thread
+        Assert.Contains(newPath.Replace("&", "&amp;"), saved);
         Swipe("msr10", ";1010101010=2512?");
         Assert.True(WaitFor("CardRollSucceeded 1010101010=2512? msr10"));
     }
