@@ -442,7 +442,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
             keyboardReaderDevice.Name = GetDefaultName(keyboardReaderDevice.Type, (HardwareKeyboardDevice) hardwareDevice);
             int captureLength;
             // The returned track is what the new device's own filter captures from the raw data.
-            track = GetTrackFilterMatcher(keyboardReaderDevice).GetCapture(rawData, out captureLength);
+            track = TrackFilterMatcher.CreateFrom(keyboardReaderDevice).GetCapture(rawData, out captureLength);
             return keyboardReaderDevice;
         }
 
@@ -517,7 +517,8 @@ namespace Brarovo.Input.Processors.Services.Keyboard
 
             if (targetDevice != null)
             {
-                return new MagnetTrackData(targetDevice, caseConvertedTrack, string.Empty, captureTrack, string.Empty);
+                return new MagnetTrackData(targetDevice, ReaderDeviceCaseConversion(targetDevice, rawData, rawDataInSandBox),
+                    string.Empty, captureTrack, string.Empty);
             }
 
             // When only configured devices are allowed, no recommended device is built.
@@ -1299,7 +1300,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
                 return;
 
             CheckManual(input, ref nonBlockingActions);
-            input.ProcessedSignals |= RawSignal.CardRollTimedOut;
+            input.ProcessedSignals |= RawSignal.ManualTimedOut;
         }
 
         private void ScheduleCheckBufferSignal(RawInputItem input)

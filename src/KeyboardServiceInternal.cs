@@ -359,8 +359,8 @@ namespace Brarovo.Input.Processors.Services.Keyboard
 			}
 
 			// For key down, this takes the first unbroken run of reverse items after the input.
-			// For key up, it scans the items before the input backwards, passes the nearest
-			// reverse run and returns everything in front of that run, in the original order.
+			// For key up, it scans the items before the input backwards and takes the nearest
+			// unbroken run of reverse items, in the original order.
 			return
 				input.IsKeyDown ?
 					buffer.
@@ -372,7 +372,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
 						TakeWhile(item => item.Id != input.Id).
 						Reverse().
 						SkipWhile(item => !RawInputItem.IsReverse(input, item)).
-						SkipWhile(item => RawInputItem.IsReverse(input, item)).
+						TakeWhile(item => RawInputItem.IsReverse(input, item)).
 						Reverse();
 		}
 

@@ -11,6 +11,8 @@ namespace Brarovo.Input.Processors.Services.Keyboard
         /// </summary>
         public static readonly MainThreadKeyboardState Instance = new MainThreadKeyboardState();
 
+        private bool isCapsLockDown;
+
         private MainThreadKeyboardState() { }
 
         public void Reset()
@@ -22,9 +24,11 @@ namespace Brarovo.Input.Processors.Services.Keyboard
         {
             // Caps Lock is flipped on key down only, so the key up and auto-repeat downs must not
             // flip it again.
-            if (input.VirtualKeyCode == WinApi.VirtualKeyCode.CAPITAL && input.IsKeyDown)
+            if (input.VirtualKeyCode == WinApi.VirtualKeyCode.CAPITAL)
             {
-                Modifiers ^= KeyModifiers.CapsLock;
+                if (input.IsKeyDown && !isCapsLockDown)
+                    Modifiers ^= KeyModifiers.CapsLock;
+                isCapsLockDown = input.IsKeyDown;
             }
         }
 

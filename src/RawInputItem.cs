@@ -208,7 +208,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
             // PACKET events carry injected characters with no useful scan code, so those are
             // matched on the character instead.
             if (VirtualKeyCode == WinApi.VirtualKeyCode.PACKET)
-                result &= e.AsciiChar == AsciiChar || e.UnicodeChar == UnicodeChar;
+                result &= e.AsciiChar == AsciiChar && e.UnicodeChar == UnicodeChar;
             else
                 result &= e.ScanCode == ScanCode && e.IsExtended == IsBitE0Set;
 

@@ -126,9 +126,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
                     throw new InvalidOperationException($"{nameof(maskMatcher)} must not be null");
                 }
                 var capture = maskMatcher.GetCaptures(rawData).FirstOrDefault();
-                // The mask score is given even when FirstOrDefault returns null, so a failed mask
-                // still scores 10.
-                score = MaskScore;
+                score = capture != null ? MaskScore : 0;
                 return capture;
             }
             else if (device.SetupMethod == ReaderDeviceSetupMethod.Regex)

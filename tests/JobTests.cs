@@ -153,6 +153,16 @@ public class JobTests
         Assert.Equal("CardRolling", Events.First(e => e.StartsWith("Card")));
         Thread.Sleep(300);
         Assert.Equal(string.Empty, Text());
+
+        // The raw data is converted as the winning reader says, not as a later reader of the device does.
+        path = Plug("msr3b", "0303", "0002");
+        AddReader("upper", path, ReaderDeviceType.Msr, r => { r.SetupMethod = ReaderDeviceSetupMethod.Regex; r.Regex = @";(?<track>\w+)\?"; r.CaseConversion = ReaderDeviceCaseConversion.Upper; });
+        AddReader("lower", path, ReaderDeviceType.Barcode, r => { r.Prefix = "%"; r.CaseConversion = ReaderDeviceCaseConversion.Lower; });
+        string rawData = null;
+        KeyboardDriver.Instance.CardRollSucceeded += (o, a) => rawData = a.Value.RawData;
+        Swipe("msr3b", ";abc123?");
+        Assert.True(WaitFor("CardRollSucceeded ABC123 upper"));
+        Assert.Equal(";ABC123?", rawData);
     }
 
     [Fact]

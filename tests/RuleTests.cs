@@ -80,12 +80,12 @@ public class RuleTests
     }
 
     [Fact]
-    public void MaskReaderCapturesBracedPartAndScoresTenEvenWithoutMatch()
+    public void MaskReaderCapturesBracedPartAndScoresTenOnlyOnMatch()
     {
         Assert.Equal("1234=25", Capture(Setup.Mask, ";{####*}?", ";1234=25?", out var score));
         Assert.Equal(10, score);
         Assert.Null(Capture(Setup.Mask, ";{####*}?", ";12a4=25?", out score));
-        Assert.Equal(10, score);
+        Assert.Equal(0, score);
     }
 
     [Fact]
@@ -140,9 +140,9 @@ public class RuleTests
         var buffer = new List<RawInputItem> { down, Down(VK.KEY_B), up1, up2, Up(VK.KEY_B), Up(VK.KEY_A) };
         Assert.Equal(new[] { up1, up2 }, FindUpDown(buffer, down));
 
-        // Key up: what lies in front of the nearest run of its key downs.
-        RawInputItem first = Down(VK.KEY_C), up = Up(VK.KEY_A);
-        Assert.Equal(new[] { first }, FindUpDown(new List<RawInputItem> { first, Down(VK.KEY_A), Down(VK.KEY_A), Down(VK.KEY_B), up }, up));
+        // Key up: the nearest unbroken run of its key downs before it.
+        RawInputItem down1 = Down(VK.KEY_A), down2 = Down(VK.KEY_A), up = Up(VK.KEY_A);
+        Assert.Equal(new[] { down1, down2 }, FindUpDown(new List<RawInputItem> { Down(VK.KEY_C), down1, down2, Down(VK.KEY_B), up }, up));
 
         Assert.Empty(FindUpDown(buffer, Down(VK.KEY_A)));
         Assert.Throws<ArgumentNullException>(() => FindUpDown(null, down));
