@@ -58,10 +58,10 @@ namespace Brarovo.Input.Processors.Services.Keyboard
             if (split.Length < 3)
                 return null;
 
-            var of3 = split[0];
+            var enumerator = split[0];
             var id = split[1];
             var record = split[2];
-            var name = "System\\CurrentControlSet\\Enum\\" + of3 + "\\" + id + "\\" + record;
+            var name = "System\\CurrentControlSet\\Enum\\" + enumerator + "\\" + id + "\\" + record;
 
             try
             {
