@@ -262,7 +262,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
 		public RawInputItem TryDequeueInjectedInput(KeyboardMessageEventArgs e)
 		{
 		    // Handle only injected inputs from external devices.
-			if (e.VirtualCode != 231)
+			if (e.VirtualCode != (int) WinApi.VirtualKeyCode.VK_PACKET)
 			{
 				return null;
 			}
@@ -527,9 +527,9 @@ namespace Brarovo.Input.Processors.Services.Keyboard
 				    Handled = false
 				};
                 
-			    // For virtual code 231 (VK_PACKET) the character travels in the upper 16 bits of
+			    // For VK_PACKET the character travels in the upper 16 bits of
 			    // wParam. For every other key UnicodeChar stays 0 here.
-			    e.UnicodeChar = e.VirtualCode == 231 ? (ushort) ((long) msg.WParam >> 16 & 0xffff) : (ushort)0;
+			    e.UnicodeChar = e.VirtualCode == (int) WinApi.VirtualKeyCode.VK_PACKET ? (ushort) ((long) msg.WParam >> 16 & 0xffff) : (ushort)0;
 			    // 0x100 is WM_KEYDOWN and 0x104 is WM_SYSKEYDOWN; every other message in the range
 			    // counts as key up.
 			    e.IsKeyDown = e.Msg == 0x100 || e.Msg == 0x104;
@@ -883,7 +883,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
                 return;
             }
 
-			// UnicodeChar is not read from wParam here; for code 231 DoKeyboardMessageReceived
+			// UnicodeChar is not read from wParam here; for VK_PACKET DoKeyboardMessageReceived
 			// fills it in.
 			var e = new KeyboardMessageEventArgs
 			{
@@ -934,7 +934,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
 		{
 			// For VK_PACKET the character is resolved from the keyboard state. If neither
 			// conversion yields a character, the message is not raised at all.
-			if (e.VirtualCode == 231)
+			if (e.VirtualCode == (int) WinApi.VirtualKeyCode.VK_PACKET)
 			{
 			    if (!UpdateUnicodeChar(e))
 				{

@@ -149,9 +149,9 @@ namespace Brarovo.Input.Processors.Services.Keyboard
 
         private void Update()
         {
-            // Bit 0 is KEY_BREAK, so a clear bit means key down. Bit 1 is the E0 prefix.
-            IsKeyDown = ((int)Flags & 1) == 0;
-            IsBitE0Set = ((int) Flags & 2) != 0;
+            // A clear KEY_BREAK bit means key down.
+            IsKeyDown = (Flags & WinApi.RawInputScanCodeFlags.KEY_BREAK) == 0;
+            IsBitE0Set = (Flags & WinApi.RawInputScanCodeFlags.KEY_E0) != 0;
 
             // Left and right Shift share the SHIFT virtual code and neither uses E0, so the side
             // comes from the scan code (42 is the left one). Other keys mark the right side with
