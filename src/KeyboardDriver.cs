@@ -1318,8 +1318,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
                 ScheduleSignal(input, RawSignal.CardRollTimedOut, timeout, input.CheckBufferCts.Token);
             }
 
-            var timeoutManual = input.Device.ManualOrErrorTimeout;
-            ScheduleSignal(input, RawSignal.ManualTimedOut, timeoutManual, input.CheckBufferCts.Token);
+            ScheduleSignal(input, RawSignal.ManualTimedOut, input.Device.ManualOrErrorTimeout, input.CheckBufferCts.Token);
         }
 
         private void ScheduleSignal(RawInputItem input, RawSignal signal, int interval, CancellationToken token)

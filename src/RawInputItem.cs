@@ -120,7 +120,6 @@ namespace Brarovo.Input.Processors.Services.Keyboard
             if (nativeRawInput.Header.Type != WinApi.RawInputDeviceType.KEYBOARD && nativeRawInput.Header.Type != WinApi.RawInputDeviceType.HID)
                 return false;
 
-            var secureTickCounter = Environment.TickCount;
             input = new RawInputItem
             {
                 DeviceHeader = nativeRawInput.Header.Device,
@@ -128,7 +127,7 @@ namespace Brarovo.Input.Processors.Services.Keyboard
                 VirtualKeyCode = nativeRawInput.Data.Keyboard.VKey,
                 Flags = nativeRawInput.Data.Keyboard.Flags,
                 ExtraInfo = nativeRawInput.Data.Keyboard.ExtraInformation,
-                TimeStamp = secureTickCounter
+                TimeStamp = Environment.TickCount
             };
 
             input.Update();
