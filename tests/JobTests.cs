@@ -115,7 +115,7 @@ public class JobTests
     private static void SetMode(ReaderDeviceSearchMode mode) => On(() => KeyboardDriver.Instance.SearchMode = mode);
 
     [Fact]
-    public void Job1_ReaderWhoseFilterDoesNotParseIsDroppedAndTheRestKept()
+    public void ReaderWhoseFilterDoesNotParseIsDroppedAndTheRestKept()
     {
         var path = string.Format(HidPath, "0101", "0001");
         AddReader("bad regex", path, ReaderDeviceType.Msr, r => { r.SetupMethod = ReaderDeviceSetupMethod.Regex; r.Regex = "(unclosed"; });
@@ -127,7 +127,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job2_PlugAndUnplugRaiseDevicesChangedAndTheListGivesPortAndRegistryDescription()
+    public void PlugAndUnplugRaiseDevicesChangedAndTheListGivesPortAndRegistryDescription()
     {
         var path = Plug("listed", "0202", "0001");
 
@@ -142,7 +142,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job3_SwipeOnConfiguredMsrGivesTheTrackAndNothingReachesTheApplication()
+    public void SwipeOnConfiguredMsrGivesTheTrackAndNothingReachesTheApplication()
     {
         var path = Plug("msr3", "0303", "0001");
         AddReader("msr3", path, ReaderDeviceType.Msr, r => { r.SetupMethod = ReaderDeviceSetupMethod.Regex; r.Regex = @";(?<track>\d+=\d+)\?"; });
@@ -166,7 +166,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job4_ScanOnConfiguredBarcodeScannerGivesTheCode()
+    public void ScanOnConfiguredBarcodeScannerGivesTheCode()
     {
         var path = Plug("scan4", "0404", "0001");
         AddReader("scan4", path, ReaderDeviceType.Barcode);
@@ -177,7 +177,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job5_SwipeFromUnknownDeviceCreatesTheRecommendedReaderAndSavesIt()
+    public void SwipeFromUnknownDeviceCreatesTheRecommendedReaderAndSavesIt()
     {
         Plug("unknown5", "0505", "0001");
         Plug("unknown5b", "0505", "0002");
@@ -201,7 +201,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job6_TypingReachesTheApplicationAndFullModeRegistersTheKeyboard()
+    public void TypingReachesTheApplicationAndFullModeRegistersTheKeyboard()
     {
         Plug("kbd6", "0606", "0001");
 
@@ -225,7 +225,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job7_TrackFromKeyboardsOnlyDeviceFailsWithTheReaderConfigError()
+    public void TrackFromKeyboardsOnlyDeviceFailsWithTheReaderConfigError()
     {
         var path = Plug("kbd7", "0707", "0001");
         AddReader("kbd7", path, ReaderDeviceType.KeyboardMagDevice, r => r.SetupMethod = ReaderDeviceSetupMethod.Code);
@@ -237,7 +237,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job8_UndefinedModeStopsDetectionAndStandardBringsItBack()
+    public void UndefinedModeStopsDetectionAndStandardBringsItBack()
     {
         Plug("unknown8", "0808", "0001");
 
@@ -258,7 +258,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job9_MouseClickReleasesHeldModifierKeys()
+    public void MouseClickReleasesHeldModifierKeys()
     {
         // A device with a reader alone waits a second before it releases keys that are no track.
         var path = Plug("msr9", "0909", "0001");
@@ -272,7 +272,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_ReaderReconnectedUnderNewInstancePathKeepsItsConfiguration()
+    public void ReaderReconnectedUnderNewInstancePathKeepsItsConfiguration()
     {
         var path = Plug("msr10", "1010", "0001");
         var reader = AddReader("msr10", path, ReaderDeviceType.Msr, r => r.Prefix = ";");
