@@ -255,6 +255,7 @@ public class JobTests
 
         Swipe("unknown8", ";8888888888=2512?");
         Assert.True(WaitFor("CardRolling"));
+        Assert.True(SpinWait.SpinUntil(() => Found().Count == 1, 3000)); // no event of this roll reaches the next test
     }
 
     [Fact]
